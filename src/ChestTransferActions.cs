@@ -191,7 +191,8 @@ namespace SonicChestFilters
         int needed = target.m_shared.m_maxStackSize - target.m_stack;
         if (needed <= 0) continue;
 
-        List<ItemDrop.ItemData> chestItems = chestInventory.GetAllItems();
+        // A copy, since a chest stack that empties leaves the inventory's list.
+        List<ItemDrop.ItemData> chestItems = new List<ItemDrop.ItemData>(chestInventory.GetAllItems());
         for (int c = 0; c < chestItems.Count && needed > 0; c++)
         {
           ItemDrop.ItemData source = chestItems[c];

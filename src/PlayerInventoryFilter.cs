@@ -34,7 +34,7 @@ namespace SonicChestFilters
         internal static void Clear()
         {
             Query = string.Empty;
-            RestoreAll();
+            RestoreAll(OriginalColors);
         }
 
         internal static void Refresh()
@@ -56,6 +56,15 @@ namespace SonicChestFilters
         }
 
         internal static void ApplyToGrid(InventoryGrid grid, Inventory inventory)
+        {
+            DimGrid(grid, inventory, Query, OriginalColors);
+        }
+
+        /// <summary>
+        /// Shared with the chest filter, which passes its own query and colour dictionary.
+        /// </summary>
+        internal static void DimGrid(InventoryGrid grid, Inventory inventory, string query,
+            Dictionary<Graphic, Color> originalColors)
         {
             if (grid == null || inventory == null)
             {
@@ -79,15 +88,15 @@ namespace SonicChestFilters
                 }
 
                 Graphic icon = element.m_icon;
-                if (!OriginalColors.TryGetValue(icon, out Color original))
+                if (!originalColors.TryGetValue(icon, out Color original))
                 {
                     original = icon.color;
-                    OriginalColors[icon] = original;
+                    originalColors[icon] = original;
                 }
 
                 // Unused slots and a blank query get the recorded colour back, which also undoes
                 // any dimming from an earlier pass.
-                if (!HasQuery || !element.m_used)
+                if (string.IsNullOrWhiteSpace(query) || !element.m_used)
                 {
                     icon.color = original;
                     continue;
@@ -96,7 +105,7 @@ namespace SonicChestFilters
                 ItemDrop.ItemData item = inventory.GetItemAt(element.Position.x, element.Position.y);
                 // A slot marked used but with no item at its position counts as a match, so it is
                 // not dimmed.
-                bool matches = item == null || ItemMatch.ItemMatchesPattern(item, Query.Trim(), out _);
+                bool matches = item == null || ItemMatch.ItemMatchesPattern(item, query.Trim(), out _);
                 // Non-matching icons keep their alpha but scale RGB to 28 percent, so white
                 // (1,1,1) becomes (0.28,0.28,0.28).
                 icon.color = matches
@@ -105,9 +114,9 @@ namespace SonicChestFilters
             }
         }
 
-        private static void RestoreAll()
+        internal static void RestoreAll(Dictionary<Graphic, Color> originalColors)
         {
-            foreach (KeyValuePair<Graphic, Color> original in OriginalColors)
+            foreach (KeyValuePair<Graphic, Color> original in originalColors)
             {
                 if (original.Key != null)
                 {
@@ -116,7 +125,7 @@ namespace SonicChestFilters
             }
             // Emptying the dictionary lets the next ApplyToGrid record fresh colours from whatever
             // icons exist then.
-            OriginalColors.Clear();
+            originalColors.Clear();
         }
     }
 }

@@ -452,7 +452,7 @@ namespace SonicChestFilters
         }
 
         // Merge compatible player inventory stacks before sorting. Pinned targets can be filled first.
-        private static bool MergeMovableStacks(Inventory inventory, List<ItemDrop.ItemData> movable,
+        internal static bool MergeMovableStacks(Inventory inventory, List<ItemDrop.ItemData> movable,
             List<ItemDrop.ItemData> pinnedTargets, bool preferPinnedTargets)
         {
             // Pinned stacks are filled before or after movable stacks merge with each other,
