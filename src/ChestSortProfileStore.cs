@@ -132,8 +132,8 @@ namespace SonicChestFilters
       // The same world is already loaded, so the in-memory dictionary is kept and becomes the
       // source of truth after the first load.
       if (_hasLoadedWorld && string.Equals(_loadedWorldId, worldId, StringComparison.Ordinal)) return true;
-      // The world is marked loaded before the file is read, so a missing or unreadable file leaves
-      // an empty store rather than causing repeated load attempts.
+      // The world is marked loaded before the file is read, so a missing file leaves an empty store
+      // rather than causing repeated load attempts; an unreadable one is tried again next time.
       _loadedWorldId = worldId;
       _hasLoadedWorld = true;
       Profiles.Clear();
@@ -171,9 +171,11 @@ namespace SonicChestFilters
       }
       catch (Exception ex)
       {
-        // A read error keeps the lines parsed so far and still returns true, so the store stays
-        // usable for this world.
+        // A read error leaves the world unloaded and returns false, so no Save overwrites the file
+        // with the lines parsed so far.
         SonicChestFiltersPlugin.ModLogger?.LogWarning("Could not load world chest sort options: " + ex.Message);
+        _hasLoadedWorld = false;
+        return false;
       }
       return true;
     }

@@ -2,7 +2,7 @@
  * Reparents a popup onto Jotunn's front GUI canvas while keeping it at the same place on screen.
  * Both overloads turn a corner into a screen point and map that point into the front canvas. They
  * then set center anchors and a top-left pivot, so anchoredPosition marks the popup's top-left.
- * Finally they copy the on-screen scale so the popup keeps its size.
+ * Finally they set the on-screen scale, divided by the front canvas's, so the popup keeps its size.
  */
 using Jotunn.Managers;
 using UnityEngine;
@@ -31,7 +31,8 @@ namespace SonicChestFilters
       if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(frontRect, screenPoint, null, out frontPoint))
         return false;
 
-      float scale = Mathf.Abs(popupRect.lossyScale.x);
+      // Divided by the front canvas's own scale, so the popup keeps its on-screen size.
+      float scale = Mathf.Abs(popupRect.lossyScale.x) / Mathf.Abs(frontRect.lossyScale.x);
       // worldPositionStays is false because position and scale are set explicitly in the next
       // lines.
       popupRect.SetParent(frontRect, false);
@@ -72,6 +73,8 @@ namespace SonicChestFilters
       popupRect.anchorMax = new Vector2(0.5f, 0.5f);
       popupRect.pivot = new Vector2(0f, 1f);
       popupRect.anchoredPosition = frontPoint;
+      // The anchor's on-screen scale, made local to the front canvas.
+      scale /= Mathf.Abs(frontRect.lossyScale.x);
       popupRect.localScale = new Vector3(scale, scale, scale);
       popup.transform.SetAsLastSibling();
       return true;

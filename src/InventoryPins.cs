@@ -130,7 +130,7 @@ internal static class InventoryPins
                 }
             }
         }
-        catch (Exception ex) { SonicChestFiltersPlugin.ModLogger?.LogWarning("Could not load character pin data: " + ex.Message); }
+        catch (Exception ex) { SonicChestFiltersPlugin.ModLogger?.LogWarning("Could not load character pin data: " + ex.Message); return null; }
         // The legacy marker key is the prefix plus the raw, unsanitized character name.
         _activeState = new PinState(characterName, LegacyPinKeyPrefix + characterName, filePath, slots, legacyItems);
         return _activeState;

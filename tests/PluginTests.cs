@@ -3,6 +3,8 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using ExampleHost;
 using HarmonyLib;
+using Jotunn.Managers;
+using UnityEngine;
 using Xunit;
 using static SonicChestFilters.Tests.TestHost;
 
@@ -35,9 +37,15 @@ public class PluginTests
         using HostWorld world = Start(nameof(BackpackFilterDimsAndRestoresIcons));
         ItemDrop.ItemData wood = world.AddItem("player", "wood", 10, At(0, 1));
         ItemDrop.ItemData stone = world.AddItem("player", "stone", 10, At(1, 1));
+        // A canvas scaler scales the game's canvas and the front canvas alike; the pane keeps its size.
+        world.Gui.transform.localScale = GUIManager.CustomGUIFront!.transform.localScale = new Vector3(1.5f, 1.5f, 1.5f);
         world.Open();
+        Transform front = GUIManager.CustomGUIFront.transform;
+        Assert.Equal(1.5f, front.GetChild(front.childCount - 1).lossyScale.x);
 
         world.Click("SonicChestFilters_PlayerFilterButton");
+        Assert.Equal(1.5f, world.Find("SonicChestFilters_PlayerAdvancedPane").transform.lossyScale.x);
+        front.localScale = Vector3.one;
         world.Type("SonicChestFilters_PlayerSearch", "STO");
         world.Click("SonicChestFilters_PlayerApply");
         Assert.True(IsDimmed(world.Gui.m_playerGrid, wood));
@@ -65,6 +73,17 @@ public class PluginTests
         {
             Assert.False(SonicChestFiltersApi.IsItemPinned(other.AddItem("player", "wood", 10, At(2, 1))));
         }
+        // A file that can't be read when the screen opens is not overwritten by the next pin.
+        string file = Directory.GetFiles(Path.Combine(SonicChestFiltersPlugin.PinDataDirectory, "Pins"), name.Substring(0, 32) + "-*.pins")[0];
+        using (HostWorld locked = Start(name))
+        {
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                locked.Open();
+            }
+            locked.ClickPin(3, 1);
+        }
+
         using (HostWorld again = Start(name))
         {
             Assert.True(SonicChestFiltersApi.IsItemPinned(again.AddItem("player", "stone", 3, At(2, 1))));

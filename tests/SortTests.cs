@@ -114,6 +114,20 @@ public class SortTests
         new ZNet(worldId);
         Assert.Equal(SortField.Name, SortOptions.GetChestProfile(chest).Primary);
 
+        // While the world's file can't be read, a change to another chest must not overwrite it.
+        new ZNet(worldId + 500000);
+        SortOptions.GetChestProfile(chest);
+        string file = Path.Combine(ConfigPath, "SonicChestFilters", "ChestSortProfiles_" + worldId + ".txt");
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            new ZNet(worldId);
+            SortOptions.ToggleChestDescending(world.Chests[1]);
+        }
+        new ZNet(worldId + 500000);
+        SortOptions.GetChestProfile(chest);
+        new ZNet(worldId);
+        Assert.Equal(SortField.Name, SortOptions.GetChestProfile(chest).Primary);
+
         world.Click("SonicChestFilters_ChestSortReset");
         Assert.Equal(SortField.Category, SortOptions.GetChestProfile(chest).Primary);
     }
