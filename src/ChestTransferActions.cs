@@ -67,9 +67,9 @@ namespace SonicChestFilters
           // Skips a container whose inventory is the player's own, which would move items onto
           // themselves.
           if (chestInventory == null || chestInventory == playerInventory) continue;
-          int before = QuickStackIntoContainer(playerInventory, chestInventory);
-          if (before <= 0) continue;
-          movedCount += before;
+          int moved = QuickStackIntoContainer(playerInventory, chestInventory);
+          if (moved <= 0) continue;
+          movedCount += moved;
           NotifyInventoriesChanged(playerInventory, chestInventory);
           transferred.Add(container);
         }
