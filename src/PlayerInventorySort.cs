@@ -554,9 +554,6 @@ namespace SonicChestFilters
                     if (source.m_stack <= 0)
                     {
                         inventory.RemoveItem(source);
-                    }
-                    if (source.m_stack <= 0)
-                    {
                         movable.RemoveAt(j);
                     }
                     else
@@ -573,9 +570,8 @@ namespace SonicChestFilters
             // Both drag fields are read by name through GameAccess, and either one counts as a
             // drag in progress.
             var dragObject = GameAccess.Get(gui, "m_dragGo") as GameObject;
-            // The cast checks for a real reference. The second test uses Unity's overloaded
-            // equality, which also treats a destroyed GameObject as null.
-            if ((object)dragObject != null && dragObject != null)
+            // Unity's overloaded equality also treats a destroyed GameObject as null.
+            if (dragObject != null)
             {
                 return true;
             }
