@@ -67,9 +67,9 @@ internal static class SortOptions
     /// </summary>
     internal static void Initialize(ConfigFile config)
     {
-        _chestPrimary = config.Bind("Chest Sorting", "Primary", 0, "Primary chest sort field.");
-        _chestSecondary = config.Bind("Chest Sorting", "Secondary", 1, "Secondary chest sort field.");
-        _chestTertiary = config.Bind("Chest Sorting", "Tertiary", 16, "Optional third chest sort field.");
+        _chestPrimary = config.Bind("Chest Sorting", "Primary", (int)SortField.Category, "Primary chest sort field.");
+        _chestSecondary = config.Bind("Chest Sorting", "Secondary", (int)SortField.Name, "Secondary chest sort field.");
+        _chestTertiary = config.Bind("Chest Sorting", "Tertiary", (int)SortField.None, "Optional third chest sort field.");
         _chestDescending = config.Bind("Chest Sorting", "Descending", false, "Sort chest items in descending order.");
         _legacyChestMergeStacks = config.Bind("Chest Sorting", "MergeStacks", true, "Legacy setting; use Sorting.MergeStacks instead.");
 
@@ -78,9 +78,9 @@ internal static class SortOptions
 
         config.Save();
 
-        _playerPrimary = config.Bind("Player Sorting", "Primary", 0, "Primary player inventory sort field.");
-        _playerSecondary = config.Bind("Player Sorting", "Secondary", 1, "Secondary player inventory sort field.");
-        _playerTertiary = config.Bind("Player Sorting", "Tertiary", 16, "Optional third player sort field.");
+        _playerPrimary = config.Bind("Player Sorting", "Primary", (int)SortField.Category, "Primary player inventory sort field.");
+        _playerSecondary = config.Bind("Player Sorting", "Secondary", (int)SortField.Name, "Secondary player inventory sort field.");
+        _playerTertiary = config.Bind("Player Sorting", "Tertiary", (int)SortField.None, "Optional third player sort field.");
         _playerDescending = config.Bind("Player Sorting", "Descending", false, "Sort player items in descending order.");
     }
 
@@ -90,16 +90,11 @@ internal static class SortOptions
     /// </summary>
     internal static SortProfile GetChestProfile(Container chest)
     {
-        SortProfile fallback = GetDefaultChestProfile();
-
         string id = ChestSortProfileStore.GetChestId(chest, false);
 
-        SortProfile profile =
-            ChestSortProfileStore.TryGet(
-                id,
-                out SortProfile existing)
-                ? existing
-                : fallback;
+        SortProfile profile = ChestSortProfileStore.TryGet(id, out SortProfile existing)
+            ? existing
+            : GetDefaultChestProfile();
 
         profile.MergeStacks = MergeStacksEnabled;
 
@@ -250,11 +245,7 @@ internal static class SortOptions
     /// </summary>
     internal static void ResetChest(Container chest)
     {
-        string id = ChestSortProfileStore.GetChestId(chest, false);
-
-        ChestSortProfileStore.Remove(
-            id
-        );
+        ChestSortProfileStore.Remove(ChestSortProfileStore.GetChestId(chest, false));
     }
 
     /// <summary>
@@ -295,11 +286,7 @@ internal static class SortOptions
     {
         string id = ChestSortProfileStore.GetChestId(chest, true);
 
-        ChestSortProfileStore.Set(
-            id,
-            profile,
-            GetDefaultChestProfile()
-        );
+        ChestSortProfileStore.Set(id, profile, GetDefaultChestProfile());
     }
 
     /// <summary>
