@@ -191,7 +191,7 @@ namespace SonicChestFilters
             bool shouldShow = !_filterPane.activeSelf;
             if (shouldShow)
             {
-                PlayerInventoryPanelUi.CloseAdvancedPane();
+                PlayerInventoryPanelUi.CloseFilterPane();
                 RectTransform? buttonRect = _filterButton == null ? null : _filterButton.GetComponent<RectTransform>();
                 FilterPopupCanvas.MoveToFrontCanvas(_filterPane, buttonRect, new Vector2(-2f, -14f));
             }

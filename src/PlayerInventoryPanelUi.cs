@@ -35,7 +35,7 @@ namespace SonicChestFilters
         /// around the text.
         /// </summary>
         private const float MaxSideBoxHeight = 150f;
-        private static GameObject? _advancedPane;
+        private static GameObject? _filterPane;
         private static GameObject? _sortOptionsPane;
         private static RectTransform? _buttonColumn;
         private static InputField? _searchField;
@@ -110,7 +110,7 @@ namespace SonicChestFilters
 
             filterButtonObject.name = "SonicChestFilters_PlayerFilterButton";
             _filterButton = filterButtonObject.GetComponent<Button>();
-            _filterButton?.onClick.AddListener(ToggleAdvancedPane);
+            _filterButton?.onClick.AddListener(ToggleFilterPane);
 
             // Sort and Options are optional: if either one fails to create, the remaining controls
             // still work.
@@ -137,7 +137,7 @@ namespace SonicChestFilters
                 _sortOptionsPane = SortOptionsPanel.Create(column, new Vector2(1f, 1f), new Vector2(62f, -269f), false, null);
             }
 
-            CreateAdvancedPane(rootRect);
+            CreateFilterPane(rootRect);
             _root.SetActive(true);
             LayoutButtonColumn(gui);
             SonicChestFiltersPlugin.Debug("Player inventory filter controls created.");
@@ -222,10 +222,10 @@ namespace SonicChestFilters
         {
             // Each pane is hidden first so it leaves the screen at once, since Object.Destroy only
             // takes effect at the end of the frame.
-            if (_advancedPane != null)
+            if (_filterPane != null)
             {
-                _advancedPane.SetActive(false);
-                Object.Destroy(_advancedPane);
+                _filterPane.SetActive(false);
+                Object.Destroy(_filterPane);
             }
             if (_sortOptionsPane != null)
             {
@@ -238,7 +238,7 @@ namespace SonicChestFilters
 
             _root = null;
             _buttonColumn = null;
-            _advancedPane = null;
+            _filterPane = null;
             _sortOptionsPane = null;
             _searchField = null;
             _filterButton = null;
@@ -249,7 +249,7 @@ namespace SonicChestFilters
             PlayerInventoryFilter.Clear();
         }
 
-        private static void CreateAdvancedPane(RectTransform parent)
+        private static void CreateFilterPane(RectTransform parent)
         {
             // The pane is 220 by 70, level with the Filter button and 62 past the panel edge, and
             // stays hidden until it is toggled.
@@ -261,7 +261,7 @@ namespace SonicChestFilters
             }
 
             pane.name = "SonicChestFilters_PlayerAdvancedPane";
-            _advancedPane = pane;
+            _filterPane = pane;
             RectTransform paneRect = pane.GetComponent<RectTransform>();
             // A top-left pivot makes the given position the pane's top-left corner.
             paneRect.pivot = new Vector2(0f, 1f);
@@ -312,14 +312,14 @@ namespace SonicChestFilters
             pane.SetActive(false);
         }
 
-        private static void ToggleAdvancedPane()
+        private static void ToggleFilterPane()
         {
-            if (_advancedPane == null)
+            if (_filterPane == null)
             {
                 return;
             }
 
-            bool shouldShow = !_advancedPane.activeSelf;
+            bool shouldShow = !_filterPane.activeSelf;
             // Before the pane is shown, the chest filter pane is closed and this pane is placed
             // next to the Filter button with a small offset.
             if (shouldShow)
@@ -327,13 +327,13 @@ namespace SonicChestFilters
                 ChestPanelUi.CloseFilterPane();
                 RectTransform? buttonRect = _filterButton == null ? null : _filterButton.GetComponent<RectTransform>();
                 FilterPopupCanvas.MoveToFrontCanvas(
-                    _advancedPane, buttonRect, new Vector2(-2f, -14f));
+                    _filterPane, buttonRect, new Vector2(-2f, -14f));
             }
 
-            _advancedPane.SetActive(shouldShow);
+            _filterPane.SetActive(shouldShow);
             // Showing the search pane hides the options pane and focuses the field; hiding the
             // search pane drops focus.
-            if (_advancedPane.activeSelf)
+            if (_filterPane.activeSelf)
             {
                 if (_sortOptionsPane != null)
                 {
@@ -347,11 +347,11 @@ namespace SonicChestFilters
             }
         }
 
-        internal static void CloseAdvancedPane()
+        internal static void CloseFilterPane()
         {
-            if (_advancedPane != null)
+            if (_filterPane != null)
             {
-                _advancedPane.SetActive(false);
+                _filterPane.SetActive(false);
             }
 
             // Focus is dropped even when no pane exists.
@@ -366,9 +366,9 @@ namespace SonicChestFilters
             }
 
             // An open search pane is shut, and loses focus, before the options pane is toggled.
-            if (_advancedPane != null && _advancedPane.activeSelf)
+            if (_filterPane != null && _filterPane.activeSelf)
             {
-                _advancedPane.SetActive(false);
+                _filterPane.SetActive(false);
                 _searchField?.DeactivateInputField();
             }
 

@@ -24,7 +24,7 @@ namespace SonicChestFilters
         /// </summary>
         private static void Prefix()
         {
-            PlayerInventoryPanelUi.CloseAdvancedPane();
+            PlayerInventoryPanelUi.CloseFilterPane();
             ChestPanelUi.CloseFilterPane();
         }
 
