@@ -5,12 +5,7 @@
  */
 using System;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Managers;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace SonicChestFilters
 {
